@@ -50,9 +50,9 @@ namespace uLobby
 		/// </summary>
 		internal const uint _LobbyPeerID = 0u;
 
-		internal static IAccountOperations _AccountOperations;
-		internal static IFriendOperations _FriendOperations;
-		internal static IStorageManager _StorageManager;
+		internal static IAccountOperations _AccountOperations = new RiakAccountOperations();
+		internal static IFriendOperations _FriendOperations = new RiakFriendOperations();
+		internal static IStorageManager _StorageManager = new RiakDatabaseManager();
 
 		#region delegates
 
@@ -419,8 +419,8 @@ namespace uLobby
 		/// </summary>
 		public static bool isConnectedToDatabase
 		{
-			// Reads the storage manager rather than d.isConnectedToDatabase, so it throws if no
-			// storage manager has been assigned.
+			// Reads the storage manager rather than d.isConnectedToDatabase, so a storage manager
+			// handed to InitializeLobby decides; the default one reads d.isConnectedToDatabase.
 			get { return _StorageManager.isReadyToUse; }
 		}
 
@@ -1678,7 +1678,7 @@ namespace uLobby
 		{
 			Log.Info(LogFlags.Network, "Rejected by server, reason: ", reason);
 
-			_OnFailedToConnect(reason == "Invalid Password" ? LobbyConnectionError.InvalidPassword : LobbyConnectionError.ConnectionRejected);
+			_OnFailedToConnect(reason == "Invalid Password" ? LobbyConnectionError.InvalidPassword : LobbyConnectionError.ConnectionFailed);
 		}
 
 		private static void _OnFailedToConnect(LobbyConnectionError error)
@@ -2205,12 +2205,12 @@ namespace uLobby
 		}
 
 		/// <summary>
-		/// When a database connection has successfully been establish, this is called. Starts the lobby systems.
+		/// When a database connection has successfully been establish, this is called. The lobby systems have already
+		/// been started by InitializeLobby.
 		/// </summary>
 		private static void _OnConnectToDatabaseSuccessful()
 		{
 			Log.Info(LogFlags.Lobby, "Connected to database");
-			_StartSystems();
 		}
 
 		/// <summary>

@@ -228,17 +228,4 @@ namespace uLobby
         public delegate void Writer(LogFlags flags, object[] args);
     }
 
-    // Constants.
-
-    /// <summary>
-    /// Log levels.
-    /// </summary>
-    public enum LogLevel : byte
-    {
-        None,
-        Error,
-        Warning,
-        Info,
-        Debug
-    }
 }

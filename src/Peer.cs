@@ -139,20 +139,4 @@ namespace uLobby
         }
     }
 
-    // Enumerations.
-
-    /// <summary>
-    /// Lobby peer type.
-    /// </summary>
-    public enum LobbyPeerType : byte
-	{
-        /// <summary>
-        /// These values travel as raw bytes, so reordering or inserting members changes the meaning
-        /// of peers already serialized.
-        /// </summary>
-        Unknown,
-        Server,
-        Master,
-        Client
-	}
 }

@@ -151,9 +151,9 @@ namespace uLobby
             }
             else
             {
-                // AccountError.NotFound separates a missing account from a database failure.
+                // AccountError.InvalidAccount separates a missing account from a database failure.
                 if (exceptionIfInvalid)
-                    request._OnException(new AccountException("Account with " + (accountID != null ? "ID " + accountID : "name " + accountName) + " does not exist", AccountError.NotFound));
+                    request._OnException(new AccountException("Account with " + (accountID != null ? "ID " + accountID : "name " + accountName) + " does not exist", AccountError.InvalidAccount));
                 else
                     request.result = null;
             }
