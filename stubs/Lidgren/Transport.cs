@@ -453,17 +453,22 @@ namespace Lidgren.Network
                     count = 0;
                 }
 
-                if (count == 0)
+                if (count > 0)
                 {
-                    _Lost(_closeReason ?? "Connection closed by remote peer");
-                    return false;
+                    _owner.Statistics.BytesReceived += count;
+                    _lastReceived = NetTime.NowInMillis;
+                    _received.AddRange(new ArraySegment<byte>(_readBuffer, 0, count));
                 }
+                _HandleFrames();
 
-                _owner.Statistics.BytesReceived += count;
-                _lastReceived = NetTime.NowInMillis;
-                _received.AddRange(new ArraySegment<byte>(_readBuffer, 0, count));
+                if (count == 0)
+                    _Lost(_closeReason ?? "Connection closed by remote peer");
             }
+            return !_isClosed;
+        }
 
+        void _HandleFrames()
+        {
             while (_received.Count >= 5 && !_isClosed)
             {
                 int length = BinaryPrimitives.ReadInt32LittleEndian(_received.GetRange(0, 4).ToArray());
@@ -475,7 +480,6 @@ namespace Lidgren.Network
                 _owner.Statistics.PacketsReceived++;
                 _Handle((Kind)frame[0], new ArraySegment<byte>(frame, 1, frame.Length - 1).ToArray());
             }
-            return !_isClosed;
         }
 
         void _Handle(Kind kind, byte[] payload)
