@@ -15,8 +15,7 @@ namespace UnityEngine
         None = 0,
         HideInHierarchy = 1,
         HideInInspector = 2,
-        DontSave = 4,
-        NotEditable = 8
+        NotEditable = 4
     }
 
     public enum SendMessageOptions

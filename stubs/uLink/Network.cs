@@ -33,17 +33,6 @@ namespace uLink
         {
             return ipAddress + ":" + port;
         }
-
-        public override bool Equals(object o)
-        {
-            var other = o as NetworkEndPoint;
-            return other != null && other.port == port && other.ipAddress.Equals(ipAddress);
-        }
-
-        public override int GetHashCode()
-        {
-            return ipAddress.GetHashCode() ^ port;
-        }
     }
 
     public static class NetworkUtility
