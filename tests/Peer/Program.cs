@@ -93,7 +93,10 @@ static class Program
                     ServerRegistry.AddServer(int.Parse(c[1]), c[2], int.Parse(c[3]));
                 break;
             case "updateserver":
-                ServerRegistry.UpdateServerData(c[1], int.Parse(c[2]));
+                if (c.Length > 2)
+                    ServerRegistry.UpdateServerData(c[1], int.Parse(c[2]));
+                else
+                    ServerRegistry.UpdateServerData();
                 break;
             case "removeserver":
                 ServerRegistry.RemoveServer();
