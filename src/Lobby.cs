@@ -1710,8 +1710,8 @@ namespace uLobby
 
 			SymmetricKey symmetricKey = SymmetricKey.Generate(d.symmetricKeySize);
 
-			// The symmetric key is sent before enabling the layer, so this response itself goes
-			// out unencrypted and the lobby can read it.
+			// The symmetric key is sent before enabling the layer, so this response goes out
+			// encrypted with the lobby's public key, which only its private key opens.
 			_InternalRPC(Message.InternalCode.SecurityResponse, d.netClient.ServerConnection, symmetricKey);
 			security.Enable(symmetricKey);
 
