@@ -36,17 +36,23 @@ public class ServerRegistryTests : LobbyTest
         Assert.Equal("Servers Server#2@10.0.0.5:7777:alpha,5 Server#3@127.0.0.1:7778:beta,6", Servers(client));
     }
 
-    [Fact]
-    public void UpdatedServerDataReachesClients()
+    void TwoServersAdded(out PeerProcess client, out PeerProcess server, out PeerProcess other)
     {
         int port = StartLobby();
-        var client = Connected("client", port);
-        var server = Connected("server", port);
-        var other = Connected("server", port);
+        client = Connected("client", port);
+        server = Connected("server", port);
+        other = Connected("server", port);
         server.Send("addserver 7777 alpha 5");
         client.Expect("OnServerAdded");
         other.Send("addserver 7778 beta 6");
         client.Expect("OnServerAdded");
+    }
+
+    [Fact]
+    public void UpdatedServerDataReachesClients()
+    {
+        PeerProcess client, server, other;
+        TwoServersAdded(out client, out server, out other);
 
         other.Send("updateserver gamma 9");
 
@@ -59,14 +65,8 @@ public class ServerRegistryTests : LobbyTest
     [Fact]
     public void RemovedOrDisconnectedServerLeavesClientsLists()
     {
-        int port = StartLobby();
-        var client = Connected("client", port);
-        var server = Connected("server", port);
-        var other = Connected("server", port);
-        server.Send("addserver 7777 alpha 5");
-        client.Expect("OnServerAdded");
-        other.Send("addserver 7778 beta 6");
-        client.Expect("OnServerAdded");
+        PeerProcess client, server, other;
+        TwoServersAdded(out client, out server, out other);
 
         server.Send("removeserver");
         Assert.Equal("OnServerRemoved Server#2", client.Expect("OnServerRemoved"));
