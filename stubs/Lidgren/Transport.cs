@@ -59,7 +59,7 @@ namespace Lidgren.Network
         }
 
         readonly Queue<Incoming> _incoming = new Queue<Incoming>();
-        NetMessageType _enabled = NetMessageType.Data | NetMessageType.StatusChanged | NetMessageType.BadMessageReceived;
+        NetMessageType _enabled = NetMessageType.Data | NetMessageType.StatusChanged;
 
         public NetConfiguration Configuration { get; private set; }
         public NetStatistics Statistics { get; private set; }
@@ -143,7 +143,11 @@ namespace Lidgren.Network
 
         internal Socket _CreateSocket()
         {
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            return _Configure(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp));
+        }
+
+        internal Socket _Configure(Socket socket)
+        {
             socket.ReceiveBufferSize = Configuration.m_receiveBufferSize;
             socket.SendBufferSize = Configuration.m_sendBufferSize;
             socket.NoDelay = true;
@@ -211,11 +215,7 @@ namespace Lidgren.Network
         {
             while (_listener != null && _listener.Poll(0, SelectMode.SelectRead))
             {
-                var socket = _listener.Accept();
-                socket.ReceiveBufferSize = Configuration.m_receiveBufferSize;
-                socket.SendBufferSize = Configuration.m_sendBufferSize;
-                socket.NoDelay = true;
-                socket.Blocking = false;
+                var socket = _Configure(_listener.Accept());
                 var remote = (IPEndPoint)socket.RemoteEndPoint;
                 _connections.Add(new NetConnection(this, socket, new NetworkEndPoint(remote.Address, remote.Port)));
             }
