@@ -505,10 +505,11 @@ namespace Lidgren.Network
                     break;
 
                 case Kind.Reject:
+                    var refusal = Encoding.UTF8.GetString(payload);
                     var reason = new NetBuffer();
-                    reason.Write(Encoding.UTF8.GetString(payload));
+                    reason.Write(refusal);
                     _owner._Enqueue(NetMessageType.ConnectionRejected, this, reason._ToArray());
-                    _Lost(Encoding.UTF8.GetString(payload));
+                    _Lost(refusal);
                     break;
 
                 case Kind.Data:
@@ -516,8 +517,9 @@ namespace Lidgren.Network
                     break;
 
                 case Kind.Disconnect:
-                    _ReportDisconnecting(Encoding.UTF8.GetString(payload));
-                    _BeginClose(Encoding.UTF8.GetString(payload), 1f);
+                    var farewell = Encoding.UTF8.GetString(payload);
+                    _ReportDisconnecting(farewell);
+                    _BeginClose(farewell, 1f);
                     break;
             }
         }
