@@ -393,6 +393,11 @@ namespace uLobby
                     errorMessage = "Failed to log in to account with name " + accountName + " since the account is already logged in to";
                     errorType = AccountError.AlreadyLoggedIn;
                 }
+                else if (d.peerToLoggedInAccount.ContainsKey(peer))
+                {
+                    errorMessage = "Failed to log in to account with name " + accountName + " since peer " + peer + " is already logged in";
+                    errorType = AccountError.AlreadyLoggedIn;
+                }
                 else
                 {
                     Log.Info(LogFlags.Account, "Logging in peer ", peer, " to account with name ", accountName);

@@ -50,6 +50,10 @@ namespace uLobby {
 			/// whenever a record is written, so a later read goes to the database.
 			/// </summary>
 			public Dictionary<AccountID, FriendListRecord> accountIDToFriendListRecord = new Dictionary<AccountID, FriendListRecord>();
+			/// <summary>
+			/// The request that holds each record while it changes it; see _HoldFriendListRecord.
+			/// </summary>
+			public Dictionary<AccountID, Request> accountIDToFriendListChange = new Dictionary<AccountID, Request>();
 			public Statistics statistics = new Statistics();
 		}
 
@@ -532,6 +536,26 @@ namespace uLobby {
 			request.result = getFriendListRecordRequest.result;
 		}
 		
+		/// <summary>
+		/// Waits until no other request changes the account's record, then holds it for this request
+		/// until the request is done, so that no change writes over one that it did not read.
+		/// </summary>
+		private static UnityEngine.Coroutine _HoldFriendListRecord(IAccount account, Request request) {
+			return Utility.StartCoroutine(_HoldFriendListRecordCoroutine(account.id, request));
+		}
+
+		private static IEnumerator _HoldFriendListRecordCoroutine(AccountID accountID, Request request) {
+			while (d.accountIDToFriendListChange.ContainsKey(accountID)) yield return null;
+			d.accountIDToFriendListChange[accountID] = request;
+			request.OnDone += r => _ReleaseFriendListRecord(accountID, r);
+		}
+
+		private static void _ReleaseFriendListRecord(AccountID accountID, Request request) {
+			Request holder;
+			if (d.accountIDToFriendListChange.TryGetValue(accountID, out holder) && holder == request)
+				d.accountIDToFriendListChange.Remove(accountID);
+		}
+
 		private static Request<FriendListRecord> _GetFriendListRecord(IAccount account) {
 			return Request._Start<Request<FriendListRecord>>(request => {
 				return Lobby._FriendOperations.GetFriendListRecordCoroutine(account.id, request);
@@ -687,6 +711,7 @@ namespace uLobby {
 				}
 
 				// A full replace: pending invitations are cleared along with the old friends.
+				yield return _HoldFriendListRecord(account, request);
 				FriendListRecord record = new FriendListRecord(friends.Cast<IAccount>(), new AccountID[0]);
 				var setRecordRequest = _SetFriendListRecord(account, record);
 				yield return setRecordRequest.WaitUntilDone();
@@ -714,13 +739,14 @@ namespace uLobby {
 					if (assertRequest._PropagateException(request)) yield break;
 				}
 
+				yield return _HoldFriendListRecord(account, request);
 				var getRecordRequest = _GetFriendListRecord(account);
 				yield return getRecordRequest.WaitUntilDone();
 				if (getRecordRequest._PropagateException(request)) yield break;
 
 				FriendListRecord record;
-				// This check and the write that follows are separate steps, so two adds running at
-				// once can both read the old record. AlreadyFriends is the error code that
+				// The record is held from the read to the end of the request, so a second add
+				// waits and reads this one's write. AlreadyFriends is the error code that
 				// accepting an invitation tolerates.
 				if (getRecordRequest.result.GetFriends().Contains(friend.id)) {
 					string message = "Failed adding account with ID "+friend.id+" as a friend of account with ID "+account.id+", since they are already friends";
@@ -758,6 +784,7 @@ namespace uLobby {
 				yield return assertRequest.WaitUntilDone();
 				if (assertRequest._PropagateException(request)) yield break;
 
+				yield return _HoldFriendListRecord(account, request);
 				var getRecordRequest = _GetFriendListRecord(account);
 				yield return getRecordRequest.WaitUntilDone();
 				if (getRecordRequest._PropagateException(request)) yield break;
@@ -801,6 +828,7 @@ namespace uLobby {
 				}
 
 				// The invitation is stored in the recipient's record, not the inviter's.
+				yield return _HoldFriendListRecord(recipient, request);
 				var getRecordRequest = _GetFriendListRecord(recipient);
 				yield return getRecordRequest.WaitUntilDone();
 				if (getRecordRequest._PropagateException(request)) yield break;
@@ -844,6 +872,7 @@ namespace uLobby {
 			}
 
 			private static IEnumerator _AcceptOrDeclineFriendInvitationCoroutine(FriendInvitation invitation, bool accept, Request request) {
+				yield return _HoldFriendListRecord(invitation.recipient, request);
 				var getRecordRequest = _GetFriendListRecord(invitation.recipient);
 				yield return getRecordRequest.WaitUntilDone();
 				if (getRecordRequest._PropagateException(request)) yield break;
@@ -865,6 +894,8 @@ namespace uLobby {
 				var setRecordRequest = _SetFriendListRecord(invitation.recipient, record);
 				yield return setRecordRequest.WaitUntilDone();
 				if (setRecordRequest._PropagateException(request)) yield break;
+				// Released before the adds, since the recipient's add holds the same record.
+				_ReleaseFriendListRecord(invitation.recipient.id, request);
 
 				if (accept) {
 					// Both directions start at once. Each checks that its friend exists, and each
@@ -877,7 +908,7 @@ namespace uLobby {
 					foreach (var addFriend in new Request[]{addFriend1, addFriend2}) {
 						// An existing friendship counts as success, so accepting while already
 						// friends in either direction still completes.
-						if (!addFriend.isSuccessful && ((FriendException)addFriend.exception).error != FriendError.AlreadyFriends) {
+						if (!addFriend.isSuccessful && !(addFriend.exception is FriendException && ((FriendException)addFriend.exception).error == FriendError.AlreadyFriends)) {
 							addFriend._PropagateException(request);
 							yield break;
 						}

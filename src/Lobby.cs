@@ -1831,14 +1831,15 @@ namespace uLobby
 		/// </summary>
 		internal static void _RPCUnsecurityResponse(Message message)
 		{
-			if (!d.connectionToSecurity.ContainsKey(message.connection))
+			if (!d.connectionToSecurity.ContainsKey(message.connection) || d.connectionToSecurity[message.connection].status != LobbySecurityStatus.Disabling)
 			{
 				Log.Warning(LogFlags.BadMessage | LogFlags.Security, "Dropping security uninitialization response from connection ", message.connection, " since it was not requested");
 				return;
 			}
 
 			_RemoveSecurity(message.connection);
-			_NotifySecurityUninitialized(d.connectionToPeer[message.connection]);
+			if (d.connectionToPeer.ContainsKey(message.connection))
+				_NotifySecurityUninitialized(d.connectionToPeer[message.connection]);
 		}
 
 		#endregion
@@ -1961,6 +1962,13 @@ namespace uLobby
 				return;
 			}
 
+			// A connection is a peer only once its connect request has been accepted.
+			if (!isLocal && !d.connectionToPeer.ContainsKey(message.connection))
+			{
+				Log.Warning(LogFlags.RPC | LogFlags.BadMessage, "Dropping RPC ", _RPCToString(message), " from connection ", message.connection, " since it has not connected as a peer");
+				return;
+			}
+
 			// Local RPCs have no connection to look up, so the sender is this peer.
 			LobbyPeer peer = isLocal ? d.peer : _GetPeer(message.connection);
 			LobbyMessageInfo info = new LobbyMessageInfo(peer);
@@ -1999,6 +2007,13 @@ namespace uLobby
 		private static void _ExecuteInternalRPC(Message message)
 		{
 			Log.Debug(LogFlags.RPC, "Executing internal RPC ", _RPCToString(message));
+
+			// These two handlers use the connection to the lobby, which the lobby itself lacks.
+			if (d.isLobby && (message.internalCode == Message.InternalCode.SecurityRequest || message.internalCode == Message.InternalCode.UnsecurityRequest))
+			{
+				Log.Warning(LogFlags.RPC | LogFlags.BadMessage, "Dropping internal RPC ", _RPCToString(message), " on connection ", message.connection, " since only servers and clients take it");
+				return;
+			}
 
 			switch (message.internalCode)
 			{
@@ -2048,11 +2063,16 @@ namespace uLobby
 			if (d.isDatabaseEnabled && Database.isConnected)
 				Database.Disconnect();
 
+			// The network object is dropped with d, so its socket is closed here.
+			if (d.netBase != null)
+				d.netBase.Dispose();
+
 			// Create a new data object with the original values
 			bool isDatabaseNodeAdded = d.isDatabaseNodeAdded;
 			var listeners = d.listeners;
 			var systems= d.systems;
 			var config = d.config;
+			var old = d;
 
 			d = new Data();
 			
@@ -2063,6 +2083,13 @@ namespace uLobby
 			// _Apply would configure the old network object.
 			d.config.d = d;
 			d.isDatabaseNodeAdded = isDatabaseNodeAdded;
+			// The security and password settings are the user's too.
+			d.publicKey = old.publicKey;
+			d.privateKey = old.privateKey;
+			d.symmetricKeySize = old.symmetricKeySize;
+			d.lobbyPassword = old.lobbyPassword;
+			d.lobbyPasswordHash = old.lobbyPasswordHash;
+			d.requireSecurityForConnecting = old.requireSecurityForConnecting;
 		}
 		#endregion
 		#region RPC helpers

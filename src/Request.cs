@@ -345,10 +345,13 @@ namespace uLobby
         {
             while (requests.Count > 0)
             {
-                yield return Request._Run(requests.Peek());
+                // Dynamic, so that _Run takes the request's own type, which its entry point is for.
+                yield return Request._Run((dynamic)requests.Peek());
 
-                // The request leaves the queue before its done events are raised.
-                requests.Dequeue()._OnDone();
+                // The request leaves the queue after its done events are raised, so one that
+                // they enqueue waits for this runner instead of starting a second one.
+                requests.Peek()._OnDone();
+                requests.Dequeue();
             }
         }
     }

@@ -47,7 +47,7 @@ namespace uLobby {
         /// </returns>
         [Obsolete("Use the \"host\" and \"port\" properties instead")]
         public NetworkEndPoint endpoint {
-            get { return new NetworkEndPoint(IPAddress.Parse(host), port); }
+            get { return new NetworkEndPoint(NetworkUtility.ResolveAddress(host), port); }
             private set { }
         }
 

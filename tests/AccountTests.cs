@@ -233,6 +233,30 @@ public class AccountTests : LobbyTest
         then();
     }
 
+    static IEnumerator Step(Request<int> request, int value, List<string> log)
+    {
+        log.Add("start " + value);
+        yield return null;
+        log.Add("end " + value);
+        request.result = value;
+    }
+
+    [Fact]
+    public void RequestQueueRunsTypedRequestsOneAtATimeAndThoseEnqueuedWhenTheLastIsDone()
+    {
+        var queue = new RequestQueue(Listen());
+        var log = new List<string>();
+        Request<int> third = null;
+
+        queue.EnqueueRequest<Request<int>>(r => Step(r, 1, log));
+        queue.EnqueueRequest<Request<int>>(r => Step(r, 2, log)).OnDone += r => third = queue.EnqueueRequest<Request<int>>(t => Step(t, 3, log));
+        Pump(() => third != null && third.isDone, "the third request");
+        Frames(100);
+
+        Assert.Equal(new[] { "start 1", "end 1", "start 2", "end 2", "start 3", "end 3" }, log);
+        Assert.Equal(3, third.result);
+    }
+
     [Fact]
     public void DatabaseLobbyKeepsAccountsWithOnlyASaltedHash()
     {

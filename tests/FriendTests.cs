@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Linq;
 using uLobby;
 using Xunit;
@@ -237,6 +238,60 @@ public class FriendTests : LobbyTest
         Assert.Equal(new long[] { 5, 1, 5, 2, 2, 1, 2, 1, 1 },
                      new long[] { s.friendListGets, s.friendSets, s.friendAdds, s.friendAdds.failed, s.friendRemoves, s.friendRemoves.failed,
                                   s.friendInvitationSends, s.friendInvitationAccepts, s.friendInvitationDeclines });
+    }
+
+    [Fact]
+    public void ChangesToOneListAtOnceKeepEachOther()
+    {
+        string a = Name("a"), b = Name("b"), c = Name("c"), d = Name("d"), e = Name("e");
+        Account account = Register(a), friendB = Register(b), friendC = Register(c), inviterD = Register(d), inviterE = Register(e);
+
+        foreach (var change in new[] { FriendManager.Master.AddFriend(account, friendB), FriendManager.Master.AddFriend(account, friendC),
+                                       FriendManager.Master.SendFriendInvitation(inviterD, account), FriendManager.Master.SendFriendInvitation(inviterE, account) })
+            Ok(change);
+        Assert.Equal(b + ":offline," + c + ":offline invitations=" + d + "," + e, Names(Done(FriendManager.Master.GetFriendList(account))));
+
+        var invitations = Done(FriendManager.Master.GetFriendList(account)).GetReceivedFriendInvitations().ToList();
+        foreach (var accept in invitations.Select(FriendManager.Master.AcceptFriendInvitation).ToList())
+            Ok(accept);
+        Assert.Equal(b + ":offline," + c + ":offline," + d + ":offline," + e + ":offline invitations=", Names(Done(FriendManager.Master.GetFriendList(account))));
+    }
+
+    class FailingFriendOperations : RiakFriendOperations, IFriendOperations
+    {
+        public AccountID failing;
+
+        IEnumerator IFriendOperations.SetFriendListRecordCoroutine(AccountID accountID, FriendListRecord record, Request request)
+        {
+            if (accountID != failing)
+                return SetFriendListRecordCoroutine(accountID, record, request);
+            StorageLayerUtility.RequestUtility.ThrowException(request, new InvalidOperationException("store down"));
+            return new object[0].GetEnumerator();
+        }
+    }
+
+    [Fact]
+    public void AcceptFailsWithTheErrorOfAFailedAdd()
+    {
+        Lobby.DisconnectImmediate();
+        var storage = new RiakDatabaseManager();
+        storage.SetDatabaseConnectionParameters("localhost", 8087);
+        var operations = new FailingFriendOperations();
+        try
+        {
+            Lobby.InitializeLobby(64, 0, storage, new RiakAccountOperations(), operations);
+            Account inviter = Register(Name("d")), recipient = Register(Name("r"));
+            Ok(FriendManager.Master.SendFriendInvitation(inviter, recipient));
+            var invitation = Done(FriendManager.Master.GetFriendList(recipient)).GetReceivedFriendInvitations().Single();
+            operations.failing = inviter.id;
+
+            Assert.Equal("store down", Assert.IsType<InvalidOperationException>(Fails(FriendManager.Master.AcceptFriendInvitation(invitation))).Message);
+        }
+        finally
+        {
+            Lobby.DisconnectImmediate();
+            Lobby.InitializeLobby(64, 0, new RiakDatabaseManager(), new RiakAccountOperations(), new RiakFriendOperations());
+        }
     }
 
     [Fact]

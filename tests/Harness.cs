@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using UnityEngine;
 using uLobby;
@@ -133,6 +134,26 @@ public abstract class LobbyTest : IDisposable
         return line;
     }
 
+    /// <summary>
+    /// Runs the action and returns what this process printed meanwhile, such as an exception that
+    /// escaped a frame.
+    /// </summary>
+    protected static string Printed(Action action)
+    {
+        var printed = new StringWriter();
+        var stdout = Console.Out;
+        Console.SetOut(printed);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+        }
+        return printed.ToString();
+    }
+
     public virtual void Dispose()
     {
         foreach (var child in children)
@@ -142,6 +163,8 @@ public abstract class LobbyTest : IDisposable
         foreach (var listener in listeners)
             Lobby.RemoveListener(listener);
         Lobby.incomingPassword = "";
+        Lobby.privateKey = null;
+        Lobby.requireSecurityForConnecting = false;
         current = null;
     }
 }
@@ -210,5 +233,65 @@ public class PeerProcess : IDisposable
         {
             process.Kill();
         }
+    }
+}
+
+/// <summary>
+/// A peer that writes the transport's frames itself, to send the lobby in this process what the
+/// library's own peers never send.
+/// </summary>
+sealed class RawPeer : IDisposable
+{
+    readonly TcpClient socket;
+    SecurityLayer security;
+
+    /// <summary>
+    /// Connects with no password and waits until the lobby has approved the connection.
+    /// </summary>
+    public RawPeer(int port)
+    {
+        socket = new TcpClient("127.0.0.1", port);
+        Write(1, new byte[0]);
+        LobbyTest.Pump(() => socket.Available > 0, "the lobby's approval");
+    }
+
+    /// <summary>
+    /// Sends a message as the library writes it, encrypted once Secure has run unless the flags
+    /// say otherwise.
+    /// </summary>
+    public void Send(LobbyMessageFlags flags, string name, Message.InternalCode code, params object[] args)
+    {
+        var message = Message.CreateNew(flags, name, code);
+        uLink.ParameterWriter.WriteUnprepared(message.stream, args);
+        var buffer = uLink.Utility.ToBuffer(message.stream);
+        if (security != null && message.isEncryptable)
+            security.ClientEncrypt(ref buffer);
+        Write(4, new[] { (byte)message.channel }.Concat(buffer._ToArray()).ToArray());
+    }
+
+    public void Send(Message.InternalCode code, params object[] args)
+    {
+        Send(LobbyMessageFlags.Normal, "", code, args);
+    }
+
+    /// <summary>
+    /// Answers the lobby's security request with a new symmetric key, as a client does.
+    /// </summary>
+    public void Secure(PublicKey lobbyKey)
+    {
+        security = new SecurityLayer(lobbyKey);
+        var key = SymmetricKey.Generate(128);
+        Send(Message.InternalCode.SecurityResponse, key);
+        security.Enable(key);
+    }
+
+    void Write(byte kind, byte[] payload)
+    {
+        socket.GetStream().Write(BitConverter.GetBytes(payload.Length + 1).Concat(new[] { kind }).Concat(payload).ToArray());
+    }
+
+    public void Dispose()
+    {
+        socket.Close();
     }
 }

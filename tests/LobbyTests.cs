@@ -11,12 +11,12 @@ using Xunit;
 
 public class LobbyTests : LobbyTest
 {
-    static object[] EchoArgs(string text)
+    internal static object[] EchoArgs(string text)
     {
         return new object[] { text, 7, 2.5f, true, new byte[] { 1, 2, 3 }, LobbyPeerType.Server, new[] { 4, 5, 6 } };
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -180,6 +180,29 @@ public class LobbyTests : LobbyTest
         client.Send("echo found");
         Expect("Echo found");
         Assert.Equal(2L, Lobby.statistics.rpcsReceived.successful);
+    }
+
+    [Fact]
+    public void LobbyDropsAnRpcBeforeTheConnectRequestAndTheCodesOnlyClientsTake()
+    {
+        Listen();
+        int port = StartLobby();
+        using (var raw = new RawPeer(port))
+        {
+            var printed = Printed(() =>
+            {
+                raw.Send(LobbyMessageFlags.Normal, "Echo", Message.InternalCode.None, EchoArgs("early"));
+                raw.Send(Message.InternalCode.SecurityRequest, new PublicKey(new byte[128], new byte[] { 1, 0, 1 }));
+                raw.Send(Message.InternalCode.UnsecurityRequest);
+                raw.Send(Message.InternalCode.ConnectRequest, LobbyPeerType.Client);
+                Expect("OnPeerConnected Client#1");
+            });
+
+            Assert.DoesNotContain("Exception", printed);
+            Assert.DoesNotContain(events, e => e.StartsWith("Echo early"));
+            raw.Send(LobbyMessageFlags.Normal, "Echo", Message.InternalCode.None, EchoArgs("late"));
+            Assert.EndsWith("from Client#1", Expect("Echo late"));
+        }
     }
 
     [Fact]

@@ -191,6 +191,83 @@ public class SecurityTests : LobbyTest
         Frames(300);
         Assert.False(bad.Has("OnConnected"));
         Assert.DoesNotContain(events, e => e.StartsWith("OnPeerConnected"));
+
+        // A connected client that the lobby then asks for security with another key leaves.
+        Lobby.requireSecurityForConnecting = false;
+        string lateId;
+        var late = Join("client", port, out lateId, PublicKeyCommand(otherRsa));
+        Lobby.InitializeSecurity(Peer(lateId));
+        Assert.Equal("OnFailedToConnect RSAPublicKeyMismatch", late.Expect("OnFailedToConnect"));
+        Expect("OnPeerDisconnected " + lateId);
+    }
+
+    [Fact]
+    public void SecuritySettingsOutlastALobbyRestartAndAFailedConnect()
+    {
+        RSAParameters rsa;
+        SecureLobby(out rsa, true);
+        Lobby.incomingPassword = "sesame";
+        Lobby.DisconnectImmediate();
+        int port = StartLobby();
+        PrivateKey other;
+        var otherRsa = NewKey(out other);
+
+        var client = Child();
+        client.Send("client 127.0.0.1 " + port);
+        Assert.Equal("OnFailedToConnect InvalidPassword", client.Expect("OnFailedToConnect"));
+        client.Send(PublicKeyCommand(otherRsa));
+        client.Send("client 127.0.0.1 " + LobbyTests.FreePort() + " sesame");
+        Assert.Equal("OnFailedToConnect ConnectionTimeout", client.Expect("OnFailedToConnect"));
+        client.Send("client 127.0.0.1 " + port + " sesame");
+        Assert.Equal("OnFailedToConnect RSAPublicKeyMismatch", client.Expect("OnFailedToConnect"));
+
+        client.Send(PublicKeyCommand(rsa));
+        client.Send("client 127.0.0.1 " + port + " sesame");
+        client.Expect("OnSecurityInitialized " + client.Expect("OnConnected").Split(' ')[1]);
+    }
+
+    [Fact]
+    public void PeersSecurityEndsOnlyWhenTheLobbyAskedAndWithoutAPeerToo()
+    {
+        RSAParameters rsa;
+        int port = SecureLobby(out rsa, true);
+        using (var raw = new RawPeer(port))
+        {
+            raw.Secure(Lobby.privateKey.publicKey);
+            raw.Send(Message.InternalCode.ConnectRequest, LobbyPeerType.Client);
+            Expect("OnSecurityInitialized Client#1");
+
+            raw.Send(Message.InternalCode.UnsecurityResponse);
+            raw.Send(LobbyMessageFlags.Unencrypted, "Echo", Message.InternalCode.None, LobbyTests.EchoArgs("plain"));
+            Expect("Echo plain");
+            Assert.DoesNotContain(events, e => e.StartsWith("OnSecurityUninitialized"));
+            raw.Send(LobbyMessageFlags.Normal, "Echo", Message.InternalCode.None, LobbyTests.EchoArgs("sealed"));
+            Expect("Echo sealed");
+        }
+
+        // A connection whose security the lobby ends before it has asked to connect.
+        using (var raw = new RawPeer(port))
+        {
+            long received = Lobby.statistics.packetsReceived;
+            raw.Secure(Lobby.privateKey.publicKey);
+            Pump(() => Lobby.statistics.packetsReceived > received, "the security response");
+            var printed = Printed(() =>
+            {
+                Lobby.UninitializeSecurity();
+                raw.Send(LobbyMessageFlags.Unencrypted, "", Message.InternalCode.UnsecurityResponse);
+                raw.Send(LobbyMessageFlags.Unencrypted, "", Message.InternalCode.ConnectRequest, LobbyPeerType.Client);
+                Expect("OnPeerConnected Client#2");
+            });
+            Assert.DoesNotContain("Exception", printed);
+        }
+    }
+
+    [Fact]
+    public void EqualSymmetricKeysHashAlike()
+    {
+        var key = SymmetricKey.Generate(128);
+
+        Assert.Contains(new SymmetricKey(key.key.ToArray(), key.iv.ToArray()), new HashSet<SymmetricKey> { key });
     }
 
     [Fact]
