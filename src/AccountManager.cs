@@ -398,6 +398,12 @@ namespace uLobby
                     errorMessage = "Failed to log in to account with name " + accountName + " since peer " + peer + " is already logged in";
                     errorType = AccountError.AlreadyLoggedIn;
                 }
+                else if (!Lobby.IsPeerConnected(peer))
+                {
+                    // A peer that disconnected during the read has already had its log out.
+                    errorMessage = "Failed to log in to account with name " + accountName + " since peer " + peer + " disconnected";
+                    errorType = AccountError.Unknown;
+                }
                 else
                 {
                     Log.Info(LogFlags.Account, "Logging in peer ", peer, " to account with name ", accountName);

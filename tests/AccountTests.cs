@@ -84,6 +84,15 @@ public class AccountTests : LobbyTest
 
         Expect("OnAccountLoggedOut accDis");
         Assert.Empty(Master.GetLoggedInAccounts());
+
+        // A peer that leaves while its log-in is still being read is not left logged in.
+        var leaving = Connected("client", Lobby.peer.endpoint.port);
+        leaving.Send("login accDis pw");
+        leaving.Send("disconnect 0");
+        // No frame runs meanwhile, so the lobby reads the request and the disconnect together.
+        System.Threading.Thread.Sleep(500);
+        var logins = AccountManager.statistics.logins;
+        Pump(() => logins.successful + logins.failed == 2 && !Master.GetLoggedInAccounts().Any(), "the second log-in to end with no account logged in");
     }
 
     [Fact]
