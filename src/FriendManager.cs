@@ -710,8 +710,8 @@ namespace uLobby {
 					if (assertRequest._PropagateException(request)) yield break;
 				}
 
-				// A full replace: pending invitations are cleared along with the old friends.
 				yield return _HoldFriendListRecord(account, request);
+				// A full replace: pending invitations are cleared along with the old friends.
 				FriendListRecord record = new FriendListRecord(friends.Cast<IAccount>(), new AccountID[0]);
 				var setRecordRequest = _SetFriendListRecord(account, record);
 				yield return setRecordRequest.WaitUntilDone();
