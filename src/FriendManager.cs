@@ -385,11 +385,11 @@ namespace uLobby {
 
 		////////// Internal helper methods //////////
 
-		internal static bool TryGetIdFromFriendListsRecords(AccountID accountID, out FriendListRecord value) {
+		internal static bool TryGetCachedFriendListRecord(AccountID accountID, out FriendListRecord value) {
 			return d.accountIDToFriendListRecord.TryGetValue(accountID, out value);
 		}
 
-		internal static void SetInIdToFriendListsRecords(AccountID key, FriendListRecord value) {
+		internal static void SetCachedFriendListRecord(AccountID key, FriendListRecord value) {
 			d.accountIDToFriendListRecord[key] = value;
 		}
 

@@ -16,7 +16,7 @@ namespace uLobby {
         internal static IEnumerator _GetFriendListRecordCoroutine(AccountID accountID, Request<FriendListRecord> request) {
             FriendListRecord friendListRecord;
 
-            if (FriendManager.TryGetIdFromFriendListsRecords(accountID, out friendListRecord)) {
+            if (FriendManager.TryGetCachedFriendListRecord(accountID, out friendListRecord)) {
                 Log.Debug(LogFlags.Friend, "Returning cached friend list");
                 request.result = friendListRecord;
                 yield break;
@@ -48,7 +48,7 @@ namespace uLobby {
             request.result = friendListRecord;
 
             if (AccountManager.Master.IsLoggedIn(accountID))
-                FriendManager.SetInIdToFriendListsRecords(accountID, friendListRecord);
+                FriendManager.SetCachedFriendListRecord(accountID, friendListRecord);
         }
 
         internal static IEnumerator _SetFriendListRecordCoroutine(AccountID accountID, FriendListRecord record,
@@ -57,7 +57,7 @@ namespace uLobby {
                       " to record ", record);
 
             if (AccountManager.Master.IsLoggedIn(accountID))
-                FriendManager.SetInIdToFriendListsRecords(accountID, record);
+                FriendManager.SetCachedFriendListRecord(accountID, record);
 
             var setRecordRequest = friendListsBucket.Set(accountID.value, record, uGameDB.Encoding.Binary);
             yield return setRecordRequest.WaitUntilDone();
