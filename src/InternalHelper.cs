@@ -24,9 +24,9 @@ namespace uLobby
 
         protected void OnApplicationQuit()
         {
-            // A graceful disconnect with 200 passed first, then an immediate one, so the
+            // A graceful disconnect with the default timeout first, then an immediate one, so the
             // connection is closed before the process exits.
-            Lobby.Disconnect(200);
+            Lobby.Disconnect(Lobby._DefaultDisconnectTimeout);
             Lobby.DisconnectImmediate();
         }
 

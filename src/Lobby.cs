@@ -251,7 +251,7 @@ namespace uLobby
 			public Config                               config;                                                            // Config parameters
 			public Statistics                           statistics;                                                        // Statistics
 			public PublicKey                            publicKey                  = null;                                 // Null if public key hasn't been set
-			public int                                  symmetricKeySize           = 128;                                  // Default key size for symmetric encryption
+			public int                                  symmetricKeySize           = SymmetricKey.DEFAULT_KEY_BITS;        // Default key size for symmetric encryption
 			public IDAllocator                          peerIDAllocator            = new IDAllocator();
 			public bool                                 isDatabaseEnabled          = false;
 			public bool                                 isDatabaseNodeAdded        = false;
@@ -1650,7 +1650,7 @@ namespace uLobby
 
 			// Connection has been approved by the lobby
 
-			d.lobby = new LobbyPeer(LobbyPeerType.Lobby, 0, d.netClient.ServerConnection.RemoteEndpoint);
+			d.lobby = new LobbyPeer(LobbyPeerType.Lobby, _LobbyPeerID, d.netClient.ServerConnection.RemoteEndpoint);
 			_AddPeer(d.lobby, d.netClient.ServerConnection);
 
 			d.connectionStatus = LobbyConnectionStatus.Connected;
