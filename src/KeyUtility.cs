@@ -26,7 +26,7 @@ namespace uLobby
 		{
 			var sb = new StringBuilder();
 			foreach (char c in base64)
-				if (!Char.IsWhiteSpace(c) && " \t\n\r".IndexOf(c) == -1)
+				if (!Char.IsWhiteSpace(c))
 					sb.Append(c);
 			return Convert.FromBase64String(sb.ToString());
 		}

@@ -90,7 +90,7 @@ namespace uLobby
         public double ToSeconds()
         {
             // For example, 1500 ms becomes 1.5 seconds.
-            return (double)milliseconds * 0.001;
+            return milliseconds * 0.001;
         }
 
         // String methods.

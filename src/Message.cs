@@ -107,7 +107,7 @@ namespace uLobby
             // The header must be read first, mirroring the layout that CreateNew writes.
             HeaderFlags headerFlags = (HeaderFlags)buffer.ReadByte();
 
-            message.internalCode = (InternalCode)(byte)(headerFlags & HeaderFlags.InternalCodeMask);
+            message.internalCode = (InternalCode)(headerFlags & HeaderFlags.InternalCodeMask);
             // The flags are rebuilt from the header byte and the channel. No flags field is read
             // from the buffer.
             message.isTypeSafe = ((headerFlags & HeaderFlags.IsTypeSafe) == HeaderFlags.IsTypeSafe);

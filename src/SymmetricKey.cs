@@ -35,7 +35,7 @@ namespace uLobby
 
 		public override int GetHashCode()
 		{
-			return (((int)(17 * 29 + System.Convert.ToBase64String(key).GetHashCode()) * 29 + System.Convert.ToBase64String(iv).GetHashCode()));
+			return (17 * 29 + System.Convert.ToBase64String(key).GetHashCode()) * 29 + System.Convert.ToBase64String(iv).GetHashCode();
 		}
 
 		#region Operations
