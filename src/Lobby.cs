@@ -605,8 +605,6 @@ namespace uLobby
 			Assert.Argument(maximumConnections >= 0, "Maximum number of connections must be a non-negative number");
 			Assert.State(d.connectionStatus == LobbyConnectionStatus.Disconnected, "Must be disconnected when initializing lobby");
 
-			var shouldWaitForDatabaseConnection = false;
-
 			Log.Info(LogFlags.Lobby, "Initializing lobby with ", maximumConnections, " maximum connections listening to port ", listenPort);
 
 			NetConfiguration lidgrenConfig = new NetConfiguration(_AppName);
@@ -653,10 +651,8 @@ namespace uLobby
 				_StorageManager.Initialize();
 			}
 
-			// This flag never changes from false, so systems always start here even when a
-			// database is enabled.
-			if (!shouldWaitForDatabaseConnection)
-				_StartSystems();
+			// Systems start here even when a database is enabled.
+			_StartSystems();
 
 			if (_OnLobbyInitializedEvent != null)
 				_OnLobbyInitializedEvent();
@@ -1300,9 +1296,8 @@ namespace uLobby
 			Log.Debug(LogFlags.Lobby, "Starting ", Utility.Quantify(d.systems.Count, "system"));
 			// Iterates over a copy so a system that adds or removes systems while starting does
 			// not break the loop.
-			using (var enumerator = new List<ISystem>(d.systems).GetEnumerator())
-				while (enumerator.MoveNext())
-					enumerator.Current.Start();
+			foreach (var system in new List<ISystem>(d.systems))
+				system.Start();
 		}
 
 		/// <summary>
@@ -1312,9 +1307,8 @@ namespace uLobby
 		/// </summary>
 		internal static void _StopSystems()
 		{
-			using (var enumerator = new List<ISystem>(d.systems).GetEnumerator())
-				while (enumerator.MoveNext())
-					enumerator.Current.Stop();
+			foreach (var system in new List<ISystem>(d.systems))
+				system.Stop();
 		}
 		#endregion
 		#region update
@@ -2068,21 +2062,17 @@ namespace uLobby
 				d.netBase.Dispose();
 
 			// Create a new data object with the original values
-			bool isDatabaseNodeAdded = d.isDatabaseNodeAdded;
-			var listeners = d.listeners;
-			var systems= d.systems;
-			var config = d.config;
 			var old = d;
 
 			d = new Data();
 			
-			d.listeners = listeners;
-			d.systems = systems;
-			d.config = config;
+			d.listeners = old.listeners;
+			d.systems = old.systems;
+			d.config = old.config;
 			// Config keeps its user settings across resets but must point at the new Data, or
 			// _Apply would configure the old network object.
 			d.config.d = d;
-			d.isDatabaseNodeAdded = isDatabaseNodeAdded;
+			d.isDatabaseNodeAdded = old.isDatabaseNodeAdded;
 			// The security and password settings are the user's too.
 			d.publicKey = old.publicKey;
 			d.privateKey = old.privateKey;
