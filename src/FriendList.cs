@@ -509,9 +509,8 @@ namespace uLobby
             var first = index;
             while (allocatedIDs.Contains(index))
             {
+                // The uint index wraps from its maximum to 0 by itself.
                 index++;
-                if (index < 0)
-                    index = 0;
                 // Returning to the starting candidate means every value was checked and all are
                 // taken.
                 if (index == first)
